@@ -1,0 +1,18 @@
+using System;
+using System.Management;
+
+namespace IXVEVO.SmartHealth
+{
+    public class EnvironmentInfo
+    {
+        /// <summary>
+        /// Reads only the machine-wide scope, not process or user variables. Returns null when the
+        /// variable is unset.
+        /// </summary>
+        public static string GetEnvironmentVarByName(string varName)
+        {
+            string value = Environment.GetEnvironmentVariable(varName, EnvironmentVariableTarget.Machine);
+            return value;
+        }
+    }
+}
