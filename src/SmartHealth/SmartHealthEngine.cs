@@ -297,7 +297,7 @@ namespace IXVEVO.SmartHealth
 
         private void ConsentChanged(object sender, ConsentChangeEventArgs args)
         {
-            if (args.NewConsent == IXVEVO.SmartHealthLib.Enums.ConsentStatus.ConsentAccepted)
+            if (args.NewConsent == IXVEVO.SmartHealthLib.Enums.ConsentStatus.ConsentProvided)
             {
                 LOG.Debug("Consent detected on device. Proceeding to query Discovery Service");
                 StartOperations();

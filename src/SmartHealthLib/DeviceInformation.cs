@@ -166,7 +166,7 @@ namespace IXVEVO.SmartHealthLib
         {
             try
             {
-                SMBios sMBios = new SMBios();
+                SMBios.SMBios sMBios = new SMBios.SMBios();
                 string uuid = sMBios.System.Uuid;
                 if (!string.IsNullOrWhiteSpace(uuid))
                 {

@@ -14,9 +14,10 @@ namespace zalleria.Tests.Support
     {
         private readonly HttpListener _listener = new HttpListener();
 
-        public LocalHttpServer(HttpStatusCode status = HttpStatusCode.OK, string body = "")
+        /// <param name="port">0 for a free port</param>
+        public LocalHttpServer(HttpStatusCode status = HttpStatusCode.OK, string body = "", int port = 0)
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
+            var probe = new TcpListener(IPAddress.Loopback, port);
             probe.Start();
             Port = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();

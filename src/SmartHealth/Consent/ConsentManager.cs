@@ -2,7 +2,6 @@ namespace IXVEVO.SmartHealth.Consent
 {
     using IXVEVO.SmartHealth.CustomExceptions;
     using IXVEVO.SmartHealthLib;
-    using IXVEVO.SmartHealthLib.Consent;
     using IXVEVO.SmartHealthLib.Enums;
     using log4net;
     using Microsoft.Win32;

@@ -1,0 +1,116 @@
+using System;
+using System.Linq;
+using System.Net;
+using System.Threading;
+using IXVEVO.SmartHealth;
+using IXVEVO.SmartHealth.Consent;
+using IXVEVO.SmartHealthLib;
+using IXVEVO.SmartHealthLib.SetupState;
+using IXVEVO.SmartHealthLib.Utils;
+using Microsoft.Win32;
+using Xunit;
+using zalleria.Tests.Support;
+
+namespace zalleria.Tests.SmartHealth
+{
+    [Collection("registry")]
+    public class SmartHealthEngineTests : IDisposable
+    {
+        public SmartHealthEngineTests()
+        {
+            TestRegistry.Use();
+            EntryAssembly.Use();
+            TestRegistry.Reset();
+        }
+
+        public void Dispose()
+        {
+            TestRegistry.Reset();
+        }
+
+        /// <summary>
+        /// Start is async void and its loops never end; outside xunit's context the test does not
+        /// wait for them.
+        /// </summary>
+        private static void StartOutsideTestContext(SmartHealthEngine engine)
+        {
+            System.Threading.Tasks.Task.Run(() => engine.Start()).Wait();
+        }
+
+        [Fact]
+        public void SetupStateGateHoldsOperationsUntilImageStateIsComplete()
+        {
+            var stateCheck = new RegWindowsSetupStateCheck();
+            var states = new[] { null, "IMAGE_STATE_UNDEPLOYABLE", "IMAGE_STATE_SPECIALIZE_RESEAL_TO_OOBE", "IMAGE_STATE_COMPLETE" }.Select(imageState =>
+            {
+                if (imageState != null)
+                {
+                    Registry.SetValue(TestRegistry.SetupStateKey, "ImageState", imageState);
+                }
+                stateCheck.UpdateCurrentWindowsSetupState();
+                return stateCheck.SetupState;
+            });
+            Assert.Equal(new[] { WindowsSetupStateCheck.WindowsSetupState.UNKNOWN, WindowsSetupStateCheck.WindowsSetupState.IMAGING, WindowsSetupStateCheck.WindowsSetupState.OOBE, WindowsSetupStateCheck.WindowsSetupState.DONE }, states.ToArray());
+
+            // While setup runs, the engine only records why operations are off.
+            Registry.SetValue(TestRegistry.SetupStateKey, "ImageState", "IMAGE_STATE_SPECIALIZE_RESEAL_TO_OOBE");
+            Registry.SetValue(TestRegistry.ConsentKey, "AllowSupport", "Accepted");
+            using (var log = new LogCapture())
+            {
+                StartOutsideTestContext(new SmartHealthEngine());
+
+                Assert.Equal("IMAGING_OR_OOBE_IN_PROGRESS", Registry.GetValue(Constants.SHPoliciesRegistryPath, OperationUtils.OperationStatusValueName, null));
+                Assert.Contains("Imaging or OOBE still in progress", log.Text);
+                Assert.DoesNotContain("Monitoring consent record", log.Text);
+            }
+        }
+
+        [Fact]
+        public void ConsentStartsOperationsAndItsRemovalStopsThem()
+        {
+            TestRegistry.SetUpConsentedDevice();
+            Registry.SetValue(Constants.SHPoliciesRegistryPath, OperationUtils.OperationStatusValueName, "QUIET_PERIOD");
+            using (var log = new LogCapture())
+            {
+                // The test config points the discovery endpoint at port 18085.
+                using (var server = new LocalHttpServer(HttpStatusCode.Forbidden, port: 18085))
+                {
+                    StartOutsideTestContext(new SmartHealthEngine());
+
+                    Assert.True(SpinWait.SpinUntil(() => server.Requests.Count > 0, 15000), log.Text);
+                    Assert.Contains("\"pinType\":\"dpin\"", server.Requests.First().Body);
+                    Assert.Null(Registry.GetValue(Constants.SHPoliciesRegistryPath, OperationUtils.OperationStatusValueName, null));
+                    Assert.True(log.WaitFor("Discovery service query returned status code 403."));
+
+                    Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\Policies\IXVEVO\Consent");
+                    var consentManager = ConsentManager.GetInstance();
+                    consentManager.StopConsentMonitoring();
+                    _ = consentManager.CheckConsent(5);
+                    consentManager.StopConsentMonitoring();
+
+                    Assert.True(log.WaitFor("Stopping discovery service query task."));
+                    Assert.Contains("Consent record was not found.", log.Text);
+                }
+            }
+        }
+
+        [Fact]
+        public void DiscoveryRetryDelayDoublesThenWaitsADay()
+        {
+            var engine = new SmartHealthEngine();
+
+            Assert.Equal(new double[] { 4, 8, 16, 32, 1440, 1440 }, Enumerable.Range(0, 6).Select(i => engine.GetExponentialDelayForCounter()));
+        }
+
+        [Fact]
+        public void EntitlementsAreRefusedWithoutARootKey()
+        {
+            var payload = DeviceULRResponsePayload.Deserialize(
+                "{\"service_map_data\":[{\"service_name\":\"Techpulse\",\"service_jwt_token\":\"a.b.c\"}]," +
+                "\"discovery_signature_chain\":{\"service_map_signature\":\"AAAA\",\"signing_keys\":[{\"public_key\":\"QUFBQQ==\",\"public_key_signature\":\"AAAA\"}]}}");
+
+            Assert.False(SmartHealthEngine.VerifyNewEntitlements(payload));
+            Assert.False(SmartHealthEngine.VerifyNewEntitlements(new DeviceULRResponsePayload()));
+        }
+    }
+}
