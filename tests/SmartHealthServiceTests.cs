@@ -17,9 +17,9 @@ namespace zalleria.Tests
         [Fact]
         public void ServiceQueriesDiscoveryOnceSetupAndConsentAllowAndStopsOnSigterm()
         {
-            TestRegistry.Use();
-            TestRegistry.SetUpConsentedDevice();
-            TestRegistry.Flush(TestRegistry.SetupStateKey, TestRegistry.SmartHealthKey, TestRegistry.ConsentKey);
+            TestMachine.Use();
+            TestMachine.SetUpConsentedDevice();
+            TestMachine.Flush(TestMachine.SetupStateKey, TestMachine.SmartHealthKey, TestMachine.ConsentKey);
             var folder = AppDomain.CurrentDomain.BaseDirectory;
             var logFile = Path.Combine(folder, "Logs", "zalleria.log");
             File.Delete(logFile);
@@ -28,8 +28,8 @@ namespace zalleria.Tests
             // zalleria.exe.config points the discovery endpoint at port 8085.
             using (var discovery = new LocalHttpServer(HttpStatusCode.Forbidden, port: 8085))
             {
-                var start = new ProcessStartInfo("mono-service", $"--debug -l:{Path.Combine(TestRegistry.Folder, "service.lock")} zalleria.exe") { WorkingDirectory = folder, UseShellExecute = false };
-                start.EnvironmentVariables["MONO_REGISTRY_PATH"] = TestRegistry.Folder;
+                var start = new ProcessStartInfo("mono-service", $"--debug -l:{Path.Combine(TestMachine.Folder, "service.lock")} zalleria.exe") { WorkingDirectory = folder, UseShellExecute = false };
+                start.EnvironmentVariables["MONO_REGISTRY_PATH"] = TestMachine.Folder;
                 using (var service = Process.Start(start))
                 {
                     Assert.True(SpinWait.SpinUntil(() => Log().Contains("Discovery service query returned status code 403."), 30000), Log());

@@ -29,7 +29,7 @@ namespace zalleria.Tests.NetworkProxy
 
         public AbsNetworkClientProxyTests()
         {
-            TestRegistry.Use();
+            TestMachine.Use();
         }
 
         private class Client : AbsNetworkClientProxy
@@ -158,7 +158,7 @@ namespace zalleria.Tests.NetworkProxy
         [Fact]
         public void EnableLogWritesItsLogFileInTheFolderGiven()
         {
-            var folder = Directory.CreateDirectory(Path.Combine(TestRegistry.Folder, "logs"));
+            var folder = Directory.CreateDirectory(Path.Combine(TestMachine.Folder, "logs"));
 
             LogHelper.EnableLog(folder);
             LogManager.GetLogger("IXVEVO.NetworkProxy.Repository", "test").Info("network proxy log line");

@@ -15,13 +15,13 @@ namespace zalleria.Tests.SmartHealth
     {
         public ConsentManagerTests()
         {
-            TestRegistry.Use();
-            TestRegistry.Reset();
+            TestMachine.Use();
+            TestMachine.Reset();
         }
 
         public void Dispose()
         {
-            TestRegistry.Reset();
+            TestMachine.Reset();
         }
 
         [Fact]
@@ -31,9 +31,9 @@ namespace zalleria.Tests.SmartHealth
 
             ConsentManager.SetConsent(new List<ConsentFlagEnum> { ConsentFlagEnum.AllowSupport, ConsentFlagEnum.AllowTPEntitlements });
 
-            Assert.Equal("True", Registry.GetValue(TestRegistry.ConsentKey, "Managed", null));
-            Assert.Equal("Accepted", Registry.GetValue(TestRegistry.ConsentKey, "AllowSupport", null));
-            Assert.Equal("True", Registry.GetValue(TestRegistry.ConsentKey, "AllowTechpulseEntitlementChecks", null));
+            Assert.Equal("True", Registry.GetValue(TestMachine.ConsentKey, "Managed", null));
+            Assert.Equal("Accepted", Registry.GetValue(TestMachine.ConsentKey, "AllowSupport", null));
+            Assert.Equal("True", Registry.GetValue(TestMachine.ConsentKey, "AllowTechpulseEntitlementChecks", null));
             Assert.True(ConsentManager.IsConsentFlagSet(ConsentFlagEnum.AllowSupport));
             Assert.False(ConsentManager.IsConsentFlagSet(ConsentFlagEnum.AllowMarketing));
             Assert.Equal("Smart Health Installer", new ConsentManager().GetConsentSource());
@@ -46,7 +46,7 @@ namespace zalleria.Tests.SmartHealth
         {
             ConsentManager.SetConsent(new List<ConsentFlagEnum> { ConsentFlagEnum.AllowTPEntitlements }, false);
 
-            Assert.Null(Registry.GetValue(TestRegistry.ConsentKey, "Managed", null));
+            Assert.Null(Registry.GetValue(TestMachine.ConsentKey, "Managed", null));
             Assert.False(new ConsentManager().IsConsentProvided());
             Assert.Equal(ConsentStatus.ConsentProvided, new ConsentManager().IsAllowedToOperate());
         }
@@ -55,7 +55,7 @@ namespace zalleria.Tests.SmartHealth
         public void EmptyConsentListIsRefusedBeforeAnyWrite()
         {
             Assert.Throws<SetConsentException>(() => ConsentManager.SetConsent(new List<ConsentFlagEnum>()));
-            Assert.Null(Registry.GetValue(TestRegistry.ConsentKey, "Managed", null));
+            Assert.Null(Registry.GetValue(TestMachine.ConsentKey, "Managed", null));
         }
     }
 }

@@ -9,14 +9,14 @@ namespace zalleria.Tests.SmartHealth
     {
         public RegistryCacheTests()
         {
-            TestRegistry.Use();
+            TestMachine.Use();
         }
 
         [Fact]
         public void WrittenValueIsReadBackAndFailuresGiveNull()
         {
             ICache cache = new RegistryCache();
-            var entry = new RegistryObject { KeyName = TestRegistry.SmartHealthKey + @"\Cache", ValueName = "LastQuery", Value = "2026-12-13" };
+            var entry = new RegistryObject { KeyName = TestMachine.SmartHealthKey + @"\Cache", ValueName = "LastQuery", Value = "2026-12-13" };
 
             cache.WriteToCache(entry);
 

@@ -18,14 +18,14 @@ namespace zalleria.Tests.SmartHealth
     {
         public SmartHealthEngineTests()
         {
-            TestRegistry.Use();
+            TestMachine.Use();
             EntryAssembly.Use();
-            TestRegistry.Reset();
+            TestMachine.Reset();
         }
 
         public void Dispose()
         {
-            TestRegistry.Reset();
+            TestMachine.Reset();
         }
 
         /// <summary>
@@ -45,7 +45,7 @@ namespace zalleria.Tests.SmartHealth
             {
                 if (imageState != null)
                 {
-                    Registry.SetValue(TestRegistry.SetupStateKey, "ImageState", imageState);
+                    Registry.SetValue(TestMachine.SetupStateKey, "ImageState", imageState);
                 }
                 stateCheck.UpdateCurrentWindowsSetupState();
                 return stateCheck.SetupState;
@@ -53,8 +53,8 @@ namespace zalleria.Tests.SmartHealth
             Assert.Equal(new[] { WindowsSetupStateCheck.WindowsSetupState.UNKNOWN, WindowsSetupStateCheck.WindowsSetupState.IMAGING, WindowsSetupStateCheck.WindowsSetupState.OOBE, WindowsSetupStateCheck.WindowsSetupState.DONE }, states.ToArray());
 
             // While setup runs, the engine only records why operations are off.
-            Registry.SetValue(TestRegistry.SetupStateKey, "ImageState", "IMAGE_STATE_SPECIALIZE_RESEAL_TO_OOBE");
-            Registry.SetValue(TestRegistry.ConsentKey, "AllowSupport", "Accepted");
+            Registry.SetValue(TestMachine.SetupStateKey, "ImageState", "IMAGE_STATE_SPECIALIZE_RESEAL_TO_OOBE");
+            Registry.SetValue(TestMachine.ConsentKey, "AllowSupport", "Accepted");
             using (var log = new LogCapture())
             {
                 StartOutsideTestContext(new SmartHealthEngine());
@@ -68,7 +68,7 @@ namespace zalleria.Tests.SmartHealth
         [Fact]
         public void ConsentStartsOperationsAndItsRemovalStopsThem()
         {
-            TestRegistry.SetUpConsentedDevice();
+            TestMachine.SetUpConsentedDevice();
             Registry.SetValue(Constants.SHPoliciesRegistryPath, OperationUtils.OperationStatusValueName, "QUIET_PERIOD");
             using (var log = new LogCapture())
             {

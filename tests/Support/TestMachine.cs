@@ -1,24 +1,33 @@
 using System;
 using System.IO;
 using Microsoft.Win32;
+using Newtonsoft.Json.Linq;
 
 namespace zalleria.Tests.Support
 {
     /// <summary>
     /// Points Mono's machine registry at a folder of the test run, before the first registry use,
-    /// and clears the keys the program writes.
+    /// and WMI at the sample device; clears the keys the program writes.
     /// </summary>
-    public static class TestRegistry
+    public static class TestMachine
     {
         public static readonly string Folder = Path.Combine(Path.GetTempPath(), "zalleria-tests-" + Guid.NewGuid().ToString("N"));
+
+        /// <summary>
+        /// stubs/device.json, which the WMI stand-in answers from.
+        /// </summary>
+        public static readonly string DeviceFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "device.json");
+
+        public const string DeviceVariable = "ZALLERIA_WMI_DEVICE";
 
         public const string ConsentKey = @"HKEY_LOCAL_MACHINE\SOFTWARE\Policies\IXVEVO\Consent";
         public const string SmartHealthKey = @"HKEY_LOCAL_MACHINE\SOFTWARE\Policies\IXVEVO\IXVEVO SmartHealth";
         public const string SetupStateKey = @"HKEY_LOCAL_MACHINE\SYSTEM\Setup\State";
 
-        static TestRegistry()
+        static TestMachine()
         {
             Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Folder);
+            Environment.SetEnvironmentVariable(DeviceVariable, DeviceFile);
         }
 
         public static void Use()
@@ -29,6 +38,32 @@ namespace zalleria.Tests.Support
         {
             Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\Policies\IXVEVO", false);
             Registry.LocalMachine.DeleteSubKeyTree(@"SYSTEM\Setup", false);
+        }
+
+        /// <summary>
+        /// Until disposed, WMI answers from a copy of the sample device with the change made.
+        /// </summary>
+        public static IDisposable UseDevice(Action<JObject> change)
+        {
+            var device = JObject.Parse(File.ReadAllText(DeviceFile));
+            change(device);
+            var file = Path.Combine(Folder, Guid.NewGuid().ToString("N") + ".json");
+            Directory.CreateDirectory(Folder);
+            File.WriteAllText(file, device.ToString());
+            Environment.SetEnvironmentVariable(DeviceVariable, file);
+            return new Restore(() => Environment.SetEnvironmentVariable(DeviceVariable, DeviceFile));
+        }
+
+        private sealed class Restore : IDisposable
+        {
+            private readonly Action _restore;
+
+            public Restore(Action restore)
+            {
+                _restore = restore;
+            }
+
+            public void Dispose() => _restore();
         }
 
         /// <summary>
