@@ -80,7 +80,8 @@ namespace zalleria.Tests.SmartHealth
                     Assert.True(SpinWait.SpinUntil(() => server.Requests.Count > 0, 15000), log.Text);
                     Assert.Contains("\"pinType\":\"dpin\"", server.Requests.First().Body);
                     Assert.Null(Registry.GetValue(Constants.SHPoliciesRegistryPath, OperationUtils.OperationStatusValueName, null));
-                    Assert.True(log.WaitFor("Discovery service query returned status code 403."));
+                    Assert.True(log.WaitFor("Querying discovery service in 4 Minutes."));
+                    Assert.Contains("Discovery service query returned status code 403.", log.Text);
 
                     Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\Policies\IXVEVO\Consent");
                     var consentManager = ConsentManager.GetInstance();

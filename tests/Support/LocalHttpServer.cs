@@ -36,6 +36,11 @@ namespace zalleria.Tests.Support
 
         public string Body { get; set; }
 
+        /// <summary>
+        /// Served instead of Body when set.
+        /// </summary>
+        public byte[] BodyBytes { get; set; }
+
         public ConcurrentQueue<Received> Requests { get; } = new ConcurrentQueue<Received>();
 
         private void OnRequest(IAsyncResult result)
@@ -56,7 +61,7 @@ namespace zalleria.Tests.Support
                 Requests.Enqueue(new Received { Url = context.Request.RawUrl, Headers = context.Request.Headers, Body = reader.ReadToEnd() });
             }
 
-            var bytes = System.Text.Encoding.UTF8.GetBytes(Body);
+            var bytes = BodyBytes ?? System.Text.Encoding.UTF8.GetBytes(Body);
             context.Response.StatusCode = (int)Status;
             context.Response.OutputStream.Write(bytes, 0, bytes.Length);
             context.Response.Close();
