@@ -32,11 +32,16 @@ namespace zalleria.Tests
                 start.EnvironmentVariables["MONO_REGISTRY_PATH"] = TestMachine.Folder;
                 using (var service = Process.Start(start))
                 {
-                    Assert.True(SpinWait.SpinUntil(() => Log().Contains("Discovery service query returned status code 403."), 30000), Log());
-                    Assert.Contains("Consent detected on device.", Log());
-                    Assert.Contains("\"pinType\":\"dpin\"", Assert.Single(discovery.Requests).Body);
-
-                    Process.Start("kill", $"-TERM {service.Id}").WaitForExit();
+                    try
+                    {
+                        Assert.True(SpinWait.SpinUntil(() => Log().Contains("Discovery service query returned status code 403."), 30000), Log());
+                        Assert.Contains("Consent detected on device.", Log());
+                        Assert.Contains("\"pinType\":\"dpin\"", Assert.Single(discovery.Requests).Body);
+                    }
+                    finally
+                    {
+                        Process.Start("kill", $"-TERM {service.Id}").WaitForExit();
+                    }
                     Assert.True(service.WaitForExit(20000));
                 }
             }

@@ -115,11 +115,15 @@ namespace zalleria
         }
 
         /// <summary>
-        /// sc.exe's exit code when the service is not running (ERROR_SERVICE_NOT_ACTIVE).
+        /// sc.exe's error when the service is not running (ERROR_SERVICE_NOT_ACTIVE).
         /// </summary>
         private const int ServiceNotActive = 1062;
 
-        private static void RunServiceControl(string arguments, Func<string, Exception> failure, int allowedExitCode = 0)
+        /// <summary>
+        /// Runs sc.exe; a failure other than the allowed error, which sc.exe prints as "FAILED
+        /// code", throws the exception made from its output.
+        /// </summary>
+        private static void RunServiceControl(string arguments, Func<string, Exception> failure, int allowedError = 0)
         {
             var startInfo = new ProcessStartInfo("sc.exe", arguments) { UseShellExecute = false, RedirectStandardOutput = true, CreateNoWindow = true };
             using (var process = Process.Start(startInfo))
@@ -127,7 +131,7 @@ namespace zalleria
                 var output = process.StandardOutput.ReadToEnd();
                 process.WaitForExit();
                 LOG.Info($"sc {arguments}: {process.ExitCode} {output}");
-                if (process.ExitCode != 0 && process.ExitCode != allowedExitCode)
+                if (process.ExitCode != 0 && !(allowedError != 0 && output.Contains($"FAILED {allowedError}")))
                 {
                     throw failure($"sc {arguments} failed with {process.ExitCode}: {output.Trim()}");
                 }
