@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.Net;
+using System.Reflection;
 using System.Threading;
 using IXVEVO.SmartHealth;
 using IXVEVO.SmartHealth.Consent;
@@ -52,15 +53,25 @@ namespace zalleria.Tests.SmartHealth
             });
             Assert.Equal(new[] { WindowsSetupStateCheck.WindowsSetupState.UNKNOWN, WindowsSetupStateCheck.WindowsSetupState.IMAGING, WindowsSetupStateCheck.WindowsSetupState.OOBE, WindowsSetupStateCheck.WindowsSetupState.DONE }, states.ToArray());
 
-            // While setup runs, the engine only records why operations are off.
+            // While setup runs, the engine only records why operations are off; once it is done,
+            // the quiet period follows. The setup state is read again at once instead of every two
+            // minutes.
             Registry.SetValue(TestMachine.SetupStateKey, "ImageState", "IMAGE_STATE_SPECIALIZE_RESEAL_TO_OOBE");
             Registry.SetValue(TestMachine.ConsentKey, "AllowSupport", "Accepted");
+            string OperationStatus() => (string)Registry.GetValue(Constants.SHPoliciesRegistryPath, OperationUtils.OperationStatusValueName, null);
             using (var log = new LogCapture())
             {
-                StartOutsideTestContext(new SmartHealthEngine());
+                var engine = new SmartHealthEngine();
+                typeof(SmartHealthEngine).GetField("OOBECheckIntervalInMin", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(engine, 0);
+                System.Threading.Tasks.Task.Run(() => engine.Start());
 
-                Assert.Equal("IMAGING_OR_OOBE_IN_PROGRESS", Registry.GetValue(Constants.SHPoliciesRegistryPath, OperationUtils.OperationStatusValueName, null));
+                Assert.True(SpinWait.SpinUntil(() => OperationStatus() == "IMAGING_OR_OOBE_IN_PROGRESS", 5000));
                 Assert.Contains("Imaging or OOBE still in progress", log.Text);
+                Assert.DoesNotContain("Monitoring consent record", log.Text);
+
+                Registry.SetValue(TestMachine.SetupStateKey, "ImageState", "IMAGE_STATE_COMPLETE");
+                Assert.True(SpinWait.SpinUntil(() => OperationStatus() == "QUIET_PERIOD", 5000));
+                Assert.Contains("Moving forward with normal operation after pause of 65 minutes.", log.Text);
                 Assert.DoesNotContain("Monitoring consent record", log.Text);
             }
         }
