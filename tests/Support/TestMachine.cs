@@ -22,7 +22,7 @@ namespace zalleria.Tests.Support
 
         public const string ConsentKey = @"HKEY_LOCAL_MACHINE\SOFTWARE\Policies\IXVEVO\Consent";
         public const string SmartHealthKey = @"HKEY_LOCAL_MACHINE\SOFTWARE\Policies\IXVEVO\IXVEVO SmartHealth";
-        public const string SetupStateKey = @"HKEY_LOCAL_MACHINE\SYSTEM\Setup\State";
+        public const string SetupStateKey = @"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows\CurrentVersion\Setup\State";
 
         static TestMachine()
         {
@@ -37,7 +37,7 @@ namespace zalleria.Tests.Support
         public static void Reset()
         {
             Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\Policies\IXVEVO", false);
-            Registry.LocalMachine.DeleteSubKeyTree(@"SYSTEM\Setup", false);
+            Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Setup", false);
         }
 
         /// <summary>

@@ -4,12 +4,13 @@ using Microsoft.Win32;
 namespace IXVEVO.SmartHealthLib.SetupState
 {
     /// <summary>
-    /// Reads ImageState under HKLM\SYSTEM\Setup\State: IMAGE_STATE_COMPLETE is DONE, a reseal to
-    /// OOBE is OOBE, any other state is IMAGING, and a missing value is UNKNOWN.
+    /// Reads ImageState under HKLM\SOFTWARE\Microsoft\Windows\CurrentVersion\Setup\State:
+    /// IMAGE_STATE_COMPLETE is DONE, a reseal to OOBE is OOBE, any other state is IMAGING, and a
+    /// missing value is UNKNOWN.
     /// </summary>
     public class RegWindowsSetupStateCheck : WindowsSetupStateCheck
     {
-        public const string SetupStateRegistryPath = @"SYSTEM\Setup\State";
+        public const string SetupStateRegistryPath = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Setup\State";
 
         public override void UpdateCurrentWindowsSetupState()
         {
