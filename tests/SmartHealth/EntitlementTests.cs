@@ -4,6 +4,7 @@ using System.Net;
 using System.Threading;
 using IXVEVO.SmartHealth;
 using IXVEVO.SmartHealth.ConfigManifest;
+using IXVEVO.SmartHealth.DeviceULR;
 using IXVEVO.SmartHealthLib;
 using IXVEVO.Watcher;
 using Newtonsoft.Json.Linq;
@@ -118,6 +119,21 @@ namespace zalleria.Tests.SmartHealth
                 Assert.Null(result.ResponsePayload);
                 var request = JObject.Parse(Assert.Single(discovery.Requests).Body);
                 Assert.Equal(DeviceInformation.GetDeviceId(), (string)request["deviceId"]);
+            }
+        }
+
+        [Fact]
+        public void ServiceMapTextIsKeptAsReceived()
+        {
+            const string serviceMap = "[ {\"service_name\": \"Techpulse\",\n  \"service_jwt_token\": \"a\\/b\\u00e9\", \"server_public_key\": \"k\"} ]";
+            var body = "{\"other\": [\"service_map_data\"],\r\n \"service_map_data\" :  " + serviceMap + ",\n\"discovery_signature_chain\": {}}";
+
+            using (new LocalHttpServer(body: body, port: 18085))
+            {
+                var result = new SmartHealthEngine().GetEntitlements().Result;
+
+                Assert.Equal(serviceMap, DeviceULRCheck.rawservice_map_data);
+                Assert.Equal("a/b\u00e9", Assert.Single(result.ResponsePayload.ServiceMapData).Jwt);
             }
         }
     }

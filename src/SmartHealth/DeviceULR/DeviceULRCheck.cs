@@ -1,5 +1,6 @@
 namespace IXVEVO.SmartHealth.DeviceULR
 {
+    using System.IO;
     using System.Net;
     using System.Net.Http;
     using System.Text;
@@ -9,7 +10,6 @@ namespace IXVEVO.SmartHealth.DeviceULR
     using IXVEVO.SmartHealthLib;
     using log4net;
     using Newtonsoft.Json;
-    using Newtonsoft.Json.Linq;
 
     /// <summary>
     /// Asks the discovery service, through HPNetworkProxy, which services this device is entitled to.
@@ -60,12 +60,45 @@ namespace IXVEVO.SmartHealth.DeviceULR
                 if (response.StatusCode == HttpStatusCode.OK)
                 {
                     var body = await response.Content.ReadAsStringAsync();
-                    rawservice_map_data = JObject.Parse(body)["service_map_data"]?.ToString(Formatting.None);
+                    rawservice_map_data = RawValue(body, "service_map_data");
                     result.ResponsePayload = DeviceULRResponsePayload.Deserialize(body);
                 }
             }
 
             return result;
+        }
+
+        /// <summary>
+        /// The text of the body's top-level value <paramref name="name"/> exactly as it stands in
+        /// the body, or null when the body has no such value.
+        /// </summary>
+        private static string RawValue(string body, string name)
+        {
+            using (var reader = new JsonTextReader(new StringReader(body)))
+            {
+                // LinePosition counts the characters read on the current line.
+                int Offset()
+                {
+                    var lineStart = 0;
+                    for (var line = 1; line < reader.LineNumber; line++)
+                    {
+                        lineStart = body.IndexOf('\n', lineStart) + 1;
+                    }
+                    return lineStart + reader.LinePosition;
+                }
+
+                while (reader.Read())
+                {
+                    if (reader.Depth == 1 && reader.TokenType == JsonToken.PropertyName && name.Equals(reader.Value) && reader.Read())
+                    {
+                        var start = Offset() - 1;
+                        reader.Skip();
+                        return body.Substring(start, Offset() - start);
+                    }
+                }
+            }
+
+            return null;
         }
     }
 }
