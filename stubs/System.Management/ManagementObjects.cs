@@ -7,7 +7,6 @@ namespace System.Management
 {
     public enum ManagementStatus
     {
-        Failed = unchecked((int)0x80041001),
         NotFound = unchecked((int)0x80041002),
         InvalidNamespace = unchecked((int)0x8004100E),
         InvalidClass = unchecked((int)0x80041010),
@@ -27,13 +26,10 @@ namespace System.Management
 
     public class PropertyData
     {
-        internal PropertyData(string name, object value)
+        internal PropertyData(object value)
         {
-            Name = name;
             Value = value;
         }
-
-        public string Name { get; }
 
         public object Value { get; }
     }
@@ -48,7 +44,7 @@ namespace System.Management
         }
 
         public PropertyData this[string propertyName] => _properties.TryGetValue(propertyName, out var value)
-            ? new PropertyData(propertyName, value)
+            ? new PropertyData(value)
             : throw new ManagementException(ManagementStatus.NotFound, $"Property '{propertyName}' not found.");
     }
 
@@ -131,7 +127,7 @@ namespace System.Management
         }
     }
 
-    public class ManagementObjectCollection : IEnumerable, IDisposable
+    public class ManagementObjectCollection : IEnumerable
     {
         private readonly List<ManagementObject> _objects;
 
@@ -143,10 +139,6 @@ namespace System.Management
         public int Count => _objects.Count;
 
         public IEnumerator GetEnumerator() => _objects.GetEnumerator();
-
-        public void Dispose()
-        {
-        }
     }
 
     /// <summary>
@@ -158,7 +150,7 @@ namespace System.Management
         {
         }
 
-        public ManagementPath(string path)
+        internal ManagementPath(string path)
         {
             var separator = path.IndexOf(':');
             NamespacePath = separator < 0 ? string.Empty : path.Substring(0, separator);
@@ -209,7 +201,7 @@ namespace System.Management
             QueryString = query;
         }
 
-        public string QueryString { get; }
+        internal string QueryString { get; }
 
         /// <summary>
         /// "SELECT * FROM class [WHERE property='value']", the only form the callers send.
