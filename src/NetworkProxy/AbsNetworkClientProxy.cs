@@ -5,6 +5,7 @@ using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Runtime.InteropServices;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using IXVEVO.NetworkProxy.Helper;
 using IXVEVO.NetworkProxy.Http;
@@ -165,7 +166,7 @@ namespace IXVEVO.NetworkProxy
                     foreach (var proxyType in proxiesOrder)
                     {
                         Log.Info($"Retry attempt '{retiresAttempt + 1}'");
-                        Task.Delay(GetExponentialDuration(retiresAttempt)).Wait();
+                        await Task.Delay(GetExponentialDuration(retiresAttempt));
                         httpResponse = await ExecuteHttpRequestAsync(proxyType, endpointUrl, requestType, requestContent);
                         if (httpResponse?.StatusCode == HttpStatusCode.OK)
                         {
@@ -335,8 +336,8 @@ namespace IXVEVO.NetworkProxy
             for (var index = 0; index < proxiesOrder.Count; index++)
             {
                 var proxiesType = proxiesOrder[index];
-                // Entries before All are discarded as well, since the list is rebuilt.
-                if (proxiesType == ProxiesType.All) // Rest of proxies
+                // All anywhere rebuilds the list, so the entries around it are discarded.
+                if (proxiesOrder.Contains(ProxiesType.All)) // Rest of proxies
                 {
                     proxiesOrder = new List<ProxiesType> { ProxiesType.All, ProxiesType.Direct };
                     break;
@@ -387,9 +388,9 @@ namespace IXVEVO.NetworkProxy
 
                 if (requestHeader.Values != null)
                 {
-                    // The key is Name.ToString(), the enum member name. A repeated Name throws
-                    // ArgumentException.
-                    queryKeyValue.Add(requestHeader.Name.ToString(), requestHeader.Values);
+                    // The key is the header's name, the enum member's words joined by hyphens, such
+                    // as Content-Type. A repeated Name throws ArgumentException.
+                    queryKeyValue.Add(Regex.Replace(requestHeader.Name.ToString(), "\\B[A-Z]", "-$0"), requestHeader.Values);
                 }
                 else
                 {
@@ -404,15 +405,23 @@ namespace IXVEVO.NetworkProxy
         /// configure Request http headers for http client
         /// </summary>
         /// <param name="httpClient"></param>
-        /// <exception cref="InvalidOperationException"></exception>
-        private void UpdateHeaderToClientRequest(HttpClient httpClient)
+        /// <param name="content">the body about to be sent, which takes the content-level headers</param>
+        private void UpdateHeaderToClientRequest(HttpClient httpClient, HttpContent content)
         {
             // Runs on each new HttpClient, so headers never accumulate across sends.
-            // DefaultRequestHeaders.Add throws InvalidOperationException for a content-level
-            // header name.
             foreach (var httpRequestHeader in _headerKeyValue ?? Enumerable.Empty<KeyValuePair<string, IEnumerable<string>>>())
             {
-                httpClient.DefaultRequestHeaders.Add(httpRequestHeader.Key, httpRequestHeader.Value);
+                try
+                {
+                    httpClient.DefaultRequestHeaders.Add(httpRequestHeader.Key, httpRequestHeader.Value);
+                }
+                catch (InvalidOperationException)
+                {
+                    // A content-level header, such as Content-Type, replaces the body's own; a
+                    // request without a body has none to carry it.
+                    content?.Headers.Remove(httpRequestHeader.Key);
+                    content?.Headers.Add(httpRequestHeader.Key, httpRequestHeader.Value);
+                }
             }
         }
 
@@ -789,7 +798,7 @@ namespace IXVEVO.NetworkProxy
                     // Timeout applies per send, so one request can spend up to Timeout, 10 s by
                     // default, for every endpoint, stage and pass.
                     httpClient.Timeout = Timeout;
-                    UpdateHeaderToClientRequest(httpClient);
+                    UpdateHeaderToClientRequest(httpClient, requestMessage.Content);
 
                     Log.Info($"BaseAddress :: '{httpClient.BaseAddress}' url.");
                     Log.Info($"Timeout :: '{httpClient.Timeout}'.");
@@ -826,7 +835,7 @@ namespace IXVEVO.NetworkProxy
                 {
                     httpClient.BaseAddress = new Uri(endpoint);
                     httpClient.Timeout = Timeout;
-                    UpdateHeaderToClientRequest(httpClient);
+                    UpdateHeaderToClientRequest(httpClient, requestMessage.Content);
 
                     Log.Info($"BaseAddress :: '{httpClient.BaseAddress}' url.");
                     Log.Info($"Timeout :: '{httpClient.Timeout}'.");

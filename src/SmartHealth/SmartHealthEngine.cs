@@ -272,6 +272,7 @@ namespace IXVEVO.SmartHealth
             {
                 LOG.Debug("Pausing monitoring of consent record since TPCore was detected");
                 ConsentManager.GetInstance().StopConsentMonitoring();
+                ConsentManager.GetInstance().ConsentChanged -= ConsentChanged;
                 IsMonitoringConsent = false;
             }
 
@@ -515,14 +516,13 @@ namespace IXVEVO.SmartHealth
             LOG.Info("SendNewEntitlements");
             try
             {
-                //SendToken will not be called in cases of  FLIP entitlement when threshold key is not provisioned
-                //Indicates that token is sent or not
-                bool bSendToken = true;
-
                 var manifest = ConfigManager.GetInstance().ManifestObject;
 
                 foreach (var service in newEntitlements.ServiceMapData)
                 {
+                    //SendToken will not be called in cases of  FLIP entitlement when threshold key is not provisioned
+                    //Indicates that token is sent or not
+                    bool bSendToken = true;
                     LOG.Info("New service.ServiceName " + service.ServiceName);
                     // Only these two service names get a token. Any other service in the payload
                     // is skipped here, though MapDSPayloadToManifest still loads its apps.
@@ -538,8 +538,8 @@ namespace IXVEVO.SmartHealth
                             // update check and token send use it.
                             Watcher.Installer getInst = new Watcher.Installer() { Name = "tminstaller", DownloadURL = getWatchedApp.Installer.DownloadURL, FileName = getWatchedApp.Installer.FileName, Folder = getWatchedApp.Installer.Folder, Publisher = getWatchedApp.Installer.Publisher, CommandParams = getWatchedApp.Installer.CommandParams };
                             getWatchedApp.Installer = getInst;
+                            UpdateManager.CheckForTAIUpdate(getWatchedApp.Installer.FileName, Environment.ExpandEnvironmentVariables(getWatchedApp.Installer.Folder), getWatchedApp.Installer.DownloadURL);
                         }
-                        UpdateManager.CheckForTAIUpdate(getWatchedApp.Installer.FileName, Environment.ExpandEnvironmentVariables(getWatchedApp.Installer.Folder), getWatchedApp.Installer.DownloadURL);
                         var serviceName = new List<string>();
                         var tokenVal = new JwtTokenValidator(service.Jwt);
                         bool hasValue = false;
@@ -582,7 +582,8 @@ namespace IXVEVO.SmartHealth
                                 bSendToken = false;
                             }
                         }
-                        if(bSendToken)
+                        // Without an app of that installer there is nothing to send the token to.
+                        if(bSendToken && getWatchedApp != null)
                         {
                             SendJWTTOken(service.Jwt, getWatchedApp.Installer);
                         }

@@ -460,7 +460,7 @@ namespace IXVEVO.SmartHealthLib
                     LOG.Info("Device supports FLIP and the feature is enabled on the device");
                     IFDFR = true;
                 }
-                else if (settingVal.Contains(SETTING_VAL_DISABLED))
+                else if (settingVal.Contains(SETTING_VAL_DISABLED) && !settingVal.Contains(SETTING_VAL_PDISABLED))
                 {
                     LOG.Info("Device supports FLIP, but the feature is disabled on the device");
                     IFDFR = false;

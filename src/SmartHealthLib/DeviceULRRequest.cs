@@ -34,10 +34,10 @@ namespace IXVEVO.SmartHealthLib
 
         /// <summary>
         /// A private field that is still serialized, because JsonProperty makes Newtonsoft.Json
-        /// include private members.
+        /// include private members; left null, as in a CPIN request, it is dropped.
         /// </summary>
         [JsonProperty(NullValueHandling = NullValueHandling.Ignore)]
-        private bool TPEnrollStatus;
+        private bool? TPEnrollStatus;
 
         [JsonProperty(NullValueHandling = NullValueHandling.Ignore)]
         public EntitlementFlags entitlementFlags { get; set; }
@@ -45,8 +45,8 @@ namespace IXVEVO.SmartHealthLib
         [JsonProperty(NullValueHandling = NullValueHandling.Ignore)]
         public ProcessingPermissions permission { get; set; }
         /// <summary>
-        /// A CPIN request carries only pinType and pin. Every other reference property stays null
-        /// and is dropped from the JSON.
+        /// A CPIN request carries only pinType and pin. Every other property stays null and is
+        /// dropped from the JSON.
         /// </summary>
         public static DeviceULRRequest CreateCPINRequest(string cpin)
         {

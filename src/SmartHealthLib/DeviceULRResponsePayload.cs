@@ -37,7 +37,7 @@ namespace IXVEVO.SmartHealthLib
 
         /// <summary>
         /// Equality looks only at the service map, item by item and in order. The signature chain
-        /// is not compared.
+        /// is not compared. A missing service map equals only another missing one.
         /// </summary>
         public override bool Equals(object obj)
         {
@@ -47,7 +47,8 @@ namespace IXVEVO.SmartHealthLib
             }
 
             DeviceULRResponsePayload other = (DeviceULRResponsePayload)obj;
-            return ServiceMapData.SequenceEqual(other.ServiceMapData);
+            return ServiceMapData == other.ServiceMapData
+                || (ServiceMapData != null && other.ServiceMapData != null && ServiceMapData.SequenceEqual(other.ServiceMapData));
         }
     }
 }

@@ -86,11 +86,11 @@ namespace IXVEVO.SmartHealthLib
         }
 
         /// <summary>
-        /// Uses the reference-based hash from object.
+        /// Hashes <see cref="ServiceName"/>, so payloads that are equal hash alike.
         /// </summary>
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            return ServiceName?.Aggregate(17, (hash, name) => hash * 31 + (name?.GetHashCode() ?? 0)) ?? 0;
         }
 
         /// <summary>

@@ -1,10 +1,13 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
+using System.Threading.Tasks;
 using IXVEVO.NetworkProxy;
+using IXVEVO.NetworkProxy.Collection.Utils;
 using IXVEVO.NetworkProxy.Http;
 using IXVEVO.NetworkProxy.Http.Headers;
 using log4net;
@@ -41,6 +44,9 @@ namespace zalleria.Tests.NetworkProxy
             public HttpResponseMessage Post(string url, string body) =>
                 ExecuteHttpRequest(url, HttpMethod.Post, new StringContent(body));
 
+            public Task<HttpResponseMessage> PostAsync(string url, string body) =>
+                ExecuteHttpRequestAsync(url, HttpMethod.Post, new StringContent(body));
+
             public int Delay(int attempt) => GetExponentialDuration(attempt);
         }
 
@@ -72,8 +78,8 @@ namespace zalleria.Tests.NetworkProxy
             var request = Assert.Single(_endpoint.Requests);
             Assert.Equal("/discovery", request.Url);
             Assert.Equal("{\"pin\":1}", request.Body);
-            // The header name is the enum member's name.
-            Assert.Equal("zalleria-test", request.Headers["UserAgent"]);
+            Assert.Equal("zalleria-test", request.Headers["User-Agent"]);
+            Assert.Null(request.Headers["UserAgent"]);
         }
 
         [Fact]
@@ -81,7 +87,8 @@ namespace zalleria.Tests.NetworkProxy
         {
             new Client().Post(_endpoint.Url, "{}");
 
-            Assert.Equal("application/json", Assert.Single(_endpoint.Requests).Headers["ContentType"]);
+            // The JSON default replaces the body's own text/plain.
+            Assert.Equal("application/json", Assert.Single(_endpoint.Requests).Headers["Content-Type"]);
             Assert.Throws<ArgumentNullException>(() => new Client(new[] { new RequestHeaderType { Name = HttpRequestHeader.Accept } }));
         }
 
@@ -153,6 +160,30 @@ namespace zalleria.Tests.NetworkProxy
             Assert.Equal(new[] { 0, 60000, 120000, 180000, 0 }, Enumerable.Range(0, 5).Select(client.Delay));
             Assert.Equal(60000, new Client { RequestRetires = 2 }.Delay(1));
             Assert.Equal(0, new Client { RequestRetires = 0 }.Delay(0));
+        }
+
+        [Fact]
+        public async Task AsyncRetryDelayDoesNotBlockTheCaller()
+        {
+            var client = new Client { RequestRetires = 2, MinExponentialDelay = TimeSpan.FromSeconds(2) };
+            var watch = Stopwatch.StartNew();
+
+            // A relative endpoint fails before any send, so the first pass ends with no response.
+            var response = client.PostAsync("discovery", "{}");
+
+            Assert.True(watch.Elapsed < TimeSpan.FromSeconds(1), $"the call took {watch.Elapsed}");
+            Assert.Null(await response);
+            Assert.True(watch.Elapsed >= TimeSpan.FromSeconds(2));
+        }
+
+        [Fact]
+        public void EnumerableValueGivesTheDefaultForAMissingOrNullElement()
+        {
+            var data = new object[] { 7, null };
+
+            Assert.Equal(7, data.GetEnumerableValue(0, -1));
+            Assert.Equal(-1, data.GetEnumerableValue(1, -1));
+            Assert.Equal(-1, data.GetEnumerableValue(2, -1));
         }
 
         [Fact]

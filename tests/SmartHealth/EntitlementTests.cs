@@ -48,10 +48,11 @@ namespace zalleria.Tests.SmartHealth
 
         private string AppFile => Path.Combine(_programFiles, "IXVEVO", "Touchpoint Analytics Client", "TouchpointAnalyticsClient.exe");
 
-        private static DeviceULRResponsePayload Payload(string serviceName, string jwt)
+        private static DeviceULRResponsePayload Payload(string serviceName, string jwt, string secondServiceName = null, string secondJwt = null)
         {
+            var second = secondServiceName == null ? "" : $",{{\"service_name\":\"{secondServiceName}\",\"service_jwt_token\":\"{secondJwt}\"}}";
             return DeviceULRResponsePayload.Deserialize(
-                $"{{\"service_map_data\":[{{\"service_name\":\"{serviceName}\",\"service_jwt_token\":\"{jwt}\",\"server_public_key\":\"server-key\"}}]}}");
+                $"{{\"service_map_data\":[{{\"service_name\":\"{serviceName}\",\"service_jwt_token\":\"{jwt}\",\"server_public_key\":\"server-key\"}}{second}]}}");
         }
 
         private static string Token(string serviceNames)
@@ -65,13 +66,19 @@ namespace zalleria.Tests.SmartHealth
             var flipToken = Token("\"ProtectTrace\"");
             var token = Token("\"Techpulse\"");
 
-            // The sample device is FLIP ready but has no threshold key.
-            SmartHealthEngine.SendNewEntitlements(Payload("Techpulse", flipToken));
+            // The sample device is FLIP ready but has no threshold key; that holds back the FLIP
+            // service's token only, not the next service's.
+            SmartHealthEngine.SendNewEntitlements(Payload("Techpulse", flipToken, "Smart Support", token));
             Assert.True(WatcherEngine.isFlipwithNoThresholdKey);
-            SmartHealthEngine.SendNewEntitlements(Payload("Smart Support", token));
 
             Assert.True(SpinWait.SpinUntil(() => File.Exists(TokensFile) && File.ReadAllText(TokensFile).Contains(token), 20000));
             Assert.DoesNotContain(flipToken, File.ReadAllText(TokensFile));
+
+            // A service with no app of that installer is passed over, and the next one still gets its token.
+            var nextToken = Token("\"Techpulse\"");
+            ConfigManager.GetInstance().ManifestObject.Manifest.Entitlements[0].IncludedApps.Clear();
+            SmartHealthEngine.SendNewEntitlements(Payload("Techpulse", token, "Smart Support", nextToken));
+            Assert.True(SpinWait.SpinUntil(() => File.ReadAllText(TokensFile).Contains(nextToken), 20000));
         }
 
         [Fact]

@@ -122,9 +122,9 @@ namespace IXVEVO.SmartHealth.Consent
                 bool didSetConsentSource = false;
                 foreach (ConsentFlagEnum consent in consentTypes)
                 {
-                    // Flags already Accepted are skipped, so repeated calls write nothing new for
-                    // them.
-                    if (!IsConsentFlagSet(consent))
+                    // Flags already set are skipped, so repeated calls write nothing new for them.
+                    // AllowTPEntitlements is read back under the value it is written to.
+                    if (!(consent == ConsentFlagEnum.AllowTPEntitlements ? IsTPEntitlementsAllowed() : IsConsentFlagSet(consent)))
                     {
                         //TechPulse is a special case
                         if (consent == ConsentFlagEnum.AllowTPEntitlements)

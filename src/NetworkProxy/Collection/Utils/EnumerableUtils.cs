@@ -16,10 +16,10 @@ namespace IXVEVO.NetworkProxy.Collection.Utils
             if (data != null && data.Count() > 0)
             {
                 // ElementAtOrDefault yields null rather than throwing for an out-of-range index,
-                // so that case falls through to defaultValue.
-                T result = (T)data?.ElementAtOrDefault(index);
-                if (result != null)
-                    return result;
+                // so that case falls through to defaultValue before any cast.
+                object element = data?.ElementAtOrDefault(index);
+                if (element != null)
+                    return (T)element;
             }
             return defaultValue;
         }

@@ -7,7 +7,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Utils
     {
         /// <summary>
         /// Reads the property from the first instance only. Any failure, including no instances,
-        /// ends in an ArgumentException.
+        /// ends in an ArgumentException; a property that can't be read keeps its own message.
         /// </summary>
         public static T GetSingleWmiValue<T>(string managementClassPath, string property)
         {
@@ -30,7 +30,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Utils
                     }
                 }
             }
-            catch (Exception)
+            catch (Exception ex) when (!(ex is ArgumentException))
             {
             }
             throw new ArgumentException(string.Format("Management path '{0}' not found!", managementClassPath));
@@ -65,7 +65,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Utils
                     }
                 }
             }
-            catch
+            catch (Exception ex) when (!(ex is ArgumentException))
             {
             }
             throw new ArgumentException(string.Format("Management path '{0}' not found!", managementClassPath));
