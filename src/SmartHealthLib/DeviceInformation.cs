@@ -311,12 +311,12 @@ namespace IXVEVO.SmartHealthLib
 
                     // Only the part of the SKU before the first '#' is hashed. For example,
                     // "ABC123#XYZ" hashes "ABC123".
-                    int poundBuffer = fullSkuString.IndexOf('#');
+                    int poundIndex = fullSkuString.IndexOf('#');
 
                     //checks: existence of pound, not first character
-                    if (poundBuffer != -1 && poundBuffer != 0)
+                    if (poundIndex != -1 && poundIndex != 0)
                     {
-                        string skuString = fullSkuString.Substring(0, poundBuffer);
+                        string skuString = fullSkuString.Substring(0, poundIndex);
                         string uuidstring = WmiUtils.GetSingleWmiValue<string>(@"root\cimv2:Win32_ComputerSystemProduct", "UUID");
                         string serialNumberString = WmiUtils.GetSingleWmiValue<string>(@"root\cimv2:Win32_BIOS", "SerialNumber");
                         using (SHA256 sha256 = SHA256.Create())
@@ -403,28 +403,28 @@ namespace IXVEVO.SmartHealthLib
         /// </summary>
         private static bool GetThresholdBiosKeyStatus()
         {
-            WmiInterface wm = new WmiInterface();
+            WmiInterface wmiInterface = new WmiInterface();
             bool status = false;
             try
             {
                 uint userid = 1;//USERID_WA
                 byte[] corrKey = null;
-                byte[] biosOut = new byte[4096];
+                byte[] biosOut;
 
                 LOG.Info("GetThresholdBiosKeyStatus...");
-                if (wm.ExecuteWmiMethod(BiosCommands.BIOSKeyCmd, userid, 0, SizeOut.SIZE_4096, corrKey, out biosOut))
+                if (wmiInterface.ExecuteWmiMethod(BiosCommands.BIOSKeyCmd, userid, 0, SizeOut.SIZE_4096, corrKey, out biosOut))
                 {
                     LOG.Info("_wmiInterface.ExecuteWmiMethod success...");
                     // The first output byte is the entry count. Entry bytes are read at indexes 1,
                     // 34, 67 and so on, 33 apart.
-                    int tmpbuf = biosOut[0];
+                    int keyCount = biosOut[0];
                     int idx = 1;
-                    for (int i = 0; i < tmpbuf; i++)
+                    for (int i = 0; i < keyCount; i++)
                     {
-                        byte dp = biosOut[idx];
+                        byte keyFlags = biosOut[idx];
                         idx = idx + 33;
                         //check threshold bit
-                        if (dp == 0x80)
+                        if (keyFlags == 0x80)
                         {
                             LOG.Info("Threshold key exists");
                             status = true;
@@ -447,7 +447,7 @@ namespace IXVEVO.SmartHealthLib
         /// </summary>
         public static bool CheckIfDeviceFLIPReady()
         {
-            bool IFDFR = false;
+            bool isFlipReady = false;
 
             string settingVal = string.Empty;
             try
@@ -458,21 +458,21 @@ namespace IXVEVO.SmartHealthLib
                 if (settingVal.Contains(SETTING_VAL_ENABLED))
                 {
                     LOG.Info("Device supports FLIP and the feature is enabled on the device");
-                    IFDFR = true;
+                    isFlipReady = true;
                 }
                 else if (settingVal.Contains(SETTING_VAL_DISABLED) && !settingVal.Contains(SETTING_VAL_PDISABLED))
                 {
                     LOG.Info("Device supports FLIP, but the feature is disabled on the device");
-                    IFDFR = false;
+                    isFlipReady = false;
                 }
                 else if (settingVal.Contains(SETTING_VAL_PDISABLED))
                 {
-                    IFDFR = false;
+                    isFlipReady = false;
                     LOG.Info("Device supports FLIP, but the feature has been permanently disabled on the device");
                 }
                 else
                 {
-                    IFDFR = false;
+                    isFlipReady = false;
                     LOG.Info("Device does not support FLIP");
                 }
             }
@@ -481,7 +481,7 @@ namespace IXVEVO.SmartHealthLib
                 LOG.Debug("Exception in CheckIfDeviceFLIPReady" + ex.Message);
             }
 
-            return IFDFR;
+            return isFlipReady;
         }
 
         public static bool IsQALoggingToggleON()

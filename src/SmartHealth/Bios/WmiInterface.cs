@@ -127,9 +127,9 @@ namespace IXVEVO.SmartHealth.Bios
                 // Only a zero BIOS return code counts as success; any other code becomes E_FAIL.
                 if (iReturnCode == 0)
                 {
-                    LOG.Debug($"Return code: {iReturnCode} (0x{((uint)iReturnCode).ToString("X4")})");
+                    LOG.Debug($"Return code: {iReturnCode} (0x{iReturnCode.ToString("X4")})");
                     // if SizeOut is none then we are good as it's a query and no data is expected
-                    if ((uint)sizeOut != 0)
+                    if (sizeOut != SizeOut.SIZE_0)
                     {
                         // Copied so the caller does not hold the array owned by the WMI result
                         // object.
@@ -144,7 +144,7 @@ namespace IXVEVO.SmartHealth.Bios
                 }
                 else
                 {
-                    LOG.Error($"WMI command failed. Command: {cmd} Type: {cmdType} ReturnCode: {iReturnCode} (0x{((uint)iReturnCode).ToString("X4")})");
+                    LOG.Error($"WMI command failed. Command: {cmd} Type: {cmdType} ReturnCode: {iReturnCode} (0x{iReturnCode.ToString("X4")})");
                     iRet = E_FAIL;
                 }
             }
