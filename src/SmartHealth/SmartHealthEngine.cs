@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Configuration;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Net.Http;
 using System.Reflection;
 using System.Security.Cryptography;
@@ -37,7 +38,6 @@ namespace IXVEVO.SmartHealth
         private bool _isEngineRunning;
         private int _retryCount;
         private double _currentRetry;
-        private bool ConsentStatus;
         const string FLIP_ENTITLEMENT = "ProtectTrace";
         internal static string EmbeddedPEMPATH
         {
@@ -60,7 +60,6 @@ namespace IXVEVO.SmartHealth
         }
         private CancellationToken cancellationToken;
         private WindowsSetupStateCheck stateCheck;
-        private Thread OOBEMonitorThread;
         private static readonly ILog LOG = LogManager.GetLogger(typeof(SmartHealthEngine));
         private static bool IsMonitoringConsent = false;
         const int DelayedStartIntervalInMin = 2;
@@ -100,7 +99,7 @@ namespace IXVEVO.SmartHealth
             _currentRetry = 0;
             // currentEntitlements is static, so a new engine clears the payload any earlier
             // instance loaded.
-            currentEntitlements = null; ;
+            currentEntitlements = null;
             cancellationToken = cancellationTokenSource.Token;
             stateCheck = new RegWindowsSetupStateCheck();
         }
@@ -387,7 +386,7 @@ namespace IXVEVO.SmartHealth
 
                     // A code of 0 means no response was completed; GetEntitlements returns a fresh
                     // result instead of throwing.
-                    if (deviceUrlResponse.ResponseCode != 200)
+                    if (deviceUrlResponse.ResponseCode != (int)HttpStatusCode.OK)
                     {
                         if (deviceUrlResponse.ResponseCode == 0)
                         {
@@ -530,29 +529,28 @@ namespace IXVEVO.SmartHealth
                     {
                         var clientApps = ConfigManager.GetClientAppsForService(ConfigManager.GetClientAppsByServiceName(manifest, service.ServiceName));
                         var persistingClientApps = ConfigManager.GetClientAppsByNames(ConfigManager.ManifestApps, clientApps);
-                        var getWatchedApp = ConfigManager.GetWatchedAppByInstallerName("tminstaller", persistingClientApps);
-                        if (getWatchedApp != null)
+                        var watchedApp = ConfigManager.GetWatchedAppByInstallerName("tminstaller", persistingClientApps);
+                        if (watchedApp != null)
                         {
                             // The installer is copied field by field with Name forced to
                             // "tminstaller", and the copy replaces the app's installer before the
                             // update check and token send use it.
-                            Watcher.Installer getInst = new Watcher.Installer() { Name = "tminstaller", DownloadURL = getWatchedApp.Installer.DownloadURL, FileName = getWatchedApp.Installer.FileName, Folder = getWatchedApp.Installer.Folder, Publisher = getWatchedApp.Installer.Publisher, CommandParams = getWatchedApp.Installer.CommandParams };
-                            getWatchedApp.Installer = getInst;
-                            UpdateManager.CheckForTAIUpdate(getWatchedApp.Installer.FileName, Environment.ExpandEnvironmentVariables(getWatchedApp.Installer.Folder), getWatchedApp.Installer.DownloadURL);
+                            watchedApp.Installer = new Watcher.Installer() { Name = "tminstaller", DownloadURL = watchedApp.Installer.DownloadURL, FileName = watchedApp.Installer.FileName, Folder = watchedApp.Installer.Folder, Publisher = watchedApp.Installer.Publisher, CommandParams = watchedApp.Installer.CommandParams };
+                            UpdateManager.CheckForTAIUpdate(watchedApp.Installer.FileName, Environment.ExpandEnvironmentVariables(watchedApp.Installer.Folder), watchedApp.Installer.DownloadURL);
                         }
-                        var serviceName = new List<string>();
+                        var serviceNames = new List<string>();
                         var tokenVal = new JwtTokenValidator(service.Jwt);
                         bool hasValue = false;
                         bool hasValidToken = tokenVal.ValidateToken(out JwtTokenPayload jwtPayload);
                         LOG.Debug("FLIP support changes hasValidToken" + hasValidToken.ToString());
                         if (hasValidToken)
                         {
-                            serviceName.AddRange(jwtPayload.ServiceName ?? new List<string>());
-                            foreach (var svc in serviceName ?? Enumerable.Empty<string>())
+                            serviceNames.AddRange(jwtPayload.ServiceName ?? new List<string>());
+                            foreach (var svc in serviceNames)
                             {
                                 LOG.Debug("FLIP support changes serviceName :" + svc);
                             }
-                            hasValue = serviceName.Contains(FLIP_ENTITLEMENT);
+                            hasValue = serviceNames.Contains(FLIP_ENTITLEMENT);
 
                         }
                         if (hasValue)
@@ -583,9 +581,9 @@ namespace IXVEVO.SmartHealth
                             }
                         }
                         // Without an app of that installer there is nothing to send the token to.
-                        if(bSendToken && getWatchedApp != null)
+                        if(bSendToken && watchedApp != null)
                         {
-                            SendJWTTOken(service.Jwt, getWatchedApp.Installer);
+                            SendJWTTOken(service.Jwt, watchedApp.Installer);
                         }
                     }
                 }
@@ -707,7 +705,7 @@ namespace IXVEVO.SmartHealth
             else
             {
                 LOG.Debug("Too many queries to discovery service.");
-                return (double)(60 * 24); // A day from now
+                return 60 * 24; // A day from now
             }
         }
 
@@ -739,14 +737,13 @@ namespace IXVEVO.SmartHealth
         {
             try
             {
-                bool bIgnDelayDefaultStart = false;
                 // GetValue returns the false default when the value is missing, but null when the
                 // key is missing; then ToString throws and the catch yields false.
-                var IgnoreDelayDefaultStart = Microsoft.Win32.Registry.GetValue(Constants.SHPoliciesRegistryPath, "IgnoreDelayedStart", bIgnDelayDefaultStart);
+                var ignoreDelayedStart = Microsoft.Win32.Registry.GetValue(Constants.SHPoliciesRegistryPath, "IgnoreDelayedStart", false);
 
                 // Only a value whose text is "true" in any case skips the delay; a DWORD of 1
                 // reads as "1" and does not.
-                if (IgnoreDelayDefaultStart.ToString().ToLower() == "true")
+                if (ignoreDelayedStart.ToString().ToLower() == "true")
                 {
                     LOG.Debug("Skipping delayed start.");
                     return true;
@@ -819,13 +816,13 @@ namespace IXVEVO.SmartHealth
                         {
                             LOG.Info("Updating existing scheduler task.");
                             TaskDefinition newTd = existingTask.Definition;
-                            foreach (var tem in existingTask.Definition.Triggers)
+                            foreach (var trigger in existingTask.Definition.Triggers)
                             {
-                                LOG.Debug("Comparing existing interval : " + tem.Repetition.Interval.ToString() + " and new Update interval :" + updateInterval.ToString());
+                                LOG.Debug("Comparing existing interval : " + trigger.Repetition.Interval.ToString() + " and new Update interval :" + updateInterval.ToString());
                                 // Interval minutes are truncated to whole minutes before
                                 // comparing. The task is re-registered once for each trigger that
                                 // differs.
-                                if ((int)tem.Repetition.Interval.TotalMinutes != updateInterval)
+                                if ((int)trigger.Repetition.Interval.TotalMinutes != updateInterval)
                                 {
                                     LOG.Debug("Update interval has been changed hence updating the existing task.");
                                     DateTime now = DateTime.Now;
@@ -834,13 +831,13 @@ namespace IXVEVO.SmartHealth
                                     // sub-second part, e.g. 10:15:30.742 becomes 10:15:30.
                                     if (DateTime.TryParseExact(now.ToString("yyyyMMddHHmmss"), "yyyyMMddHHmmss", CultureInfo.InvariantCulture, DateTimeStyles.AssumeLocal, out result))
                                     {
-                                        tem.StartBoundary = result;
+                                        trigger.StartBoundary = result;
                                     }
                                     else
                                     {
-                                        tem.StartBoundary = DateTime.Now;
+                                        trigger.StartBoundary = DateTime.Now;
                                     }
-                                    tem.Repetition.Interval = TimeSpan.FromMinutes(updateInterval);
+                                    trigger.Repetition.Interval = TimeSpan.FromMinutes(updateInterval);
                                     ts.RootFolder.RegisterTaskDefinition(TaskSchedulerName, newTd);
                                     LOG.Debug("Updating existing scheduler end");
                                 }
@@ -908,9 +905,8 @@ namespace IXVEVO.SmartHealth
             LOG.Debug("CheckForUpdate GetUpdateInterval");
             int iUpdateInterval = cfg.GetUpdateInterval();
             LOG.Debug("Default updateInterval read from default json is:" + iUpdateInterval.ToString());
-            int testInterval = iUpdateInterval;
-            LOG.Debug("Default test Interval :" + testInterval.ToString());
-            RegisterUpdateTask("SmartHealthUpdateTask", testInterval);
+            LOG.Debug("Default test Interval :" + iUpdateInterval.ToString());
+            RegisterUpdateTask("SmartHealthUpdateTask", iUpdateInterval);
         }
         private void SetInitialState()
         {
