@@ -11,8 +11,7 @@ namespace IXVEVO.SmartHealth
         /// </summary>
         public static string GetEnvironmentVarByName(string varName)
         {
-            string value = Environment.GetEnvironmentVariable(varName, EnvironmentVariableTarget.Machine);
-            return value;
+            return Environment.GetEnvironmentVariable(varName, EnvironmentVariableTarget.Machine);
         }
     }
 }

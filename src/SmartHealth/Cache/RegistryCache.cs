@@ -18,11 +18,11 @@ namespace IXVEVO.SmartHealth.Cache
             {
                 // The data must be a RegistryObject; any other type fails the cast and is only
                 // logged.
-                RegistryObject vp = (RegistryObject)data;
-                StoreInRegistry(vp.KeyName, vp.ValueName, vp.Value);
+                RegistryObject registryObject = (RegistryObject)data;
+                StoreInRegistry(registryObject.KeyName, registryObject.ValueName, registryObject.Value);
                 // Logged even when the write failed, since StoreInRegistry swallows its own
                 // errors.
-                LOG.Debug($"Cached {vp.Value}");
+                LOG.Debug($"Cached {registryObject.Value}");
             }
             catch (Exception ex)
             {
@@ -41,8 +41,8 @@ namespace IXVEVO.SmartHealth.Cache
         {
             try
             {
-                RegistryObject vpValue = (RegistryObject)data;
-                return ReadFromRegistry(vpValue.KeyName, vpValue.ValueName);
+                RegistryObject registryObject = (RegistryObject)data;
+                return ReadFromRegistry(registryObject.KeyName, registryObject.ValueName);
             }
             catch (Exception ex)
             {
@@ -71,8 +71,8 @@ namespace IXVEVO.SmartHealth.Cache
         {
             try
             {
-                object getKey = Registry.GetValue(keyName, valueName, null);
-                return getKey != null ? getKey.ToString() : null;
+                object value = Registry.GetValue(keyName, valueName, null);
+                return value != null ? value.ToString() : null;
             }
             catch (Exception ex)
             {

@@ -38,8 +38,8 @@ namespace IXVEVO.SmartHealth.DeviceULR
 
             // A missing value yields the empty string, so the flag stays false; the comparison
             // ignores case, so "True" and "TRUE" both enable checks.
-            var techPulseData = (Registry.GetValue(ProcessingPermissions.allowTechPulseEntitlements, ProcessingPermissions.techPulseKey, "") ?? "").ToString().ToLower();
-            this.AllowTechpulseEntitlementChecks = techPulseData.ToLower() == "true";
+            var techPulseData = (Registry.GetValue(ProcessingPermissions.consentKeyName, ProcessingPermissions.techPulseKey, "") ?? "").ToString().ToLower();
+            this.AllowTechpulseEntitlementChecks = techPulseData == "true";
 
             // A failed threshold key read must not abort construction, so it falls back to false.
             try
@@ -74,7 +74,7 @@ namespace IXVEVO.SmartHealth.DeviceULR
         /// <summary>
         /// The registry key path (ends in 'Consent') that contains the TechPulse and RCE consent flags that will be written. Path: HKEY_LOCAL_MACHINE\SOFTWARE\Policies\IXVEVO\Consent
         /// </summary>
-        public static String allowTechPulseEntitlements = "HKEY_LOCAL_MACHINE\\SOFTWARE\\Policies\\IXVEVO\\Consent";
+        public static String consentKeyName = "HKEY_LOCAL_MACHINE\\SOFTWARE\\Policies\\IXVEVO\\Consent";
 
         /// <summary>
         /// The name of the Techpulse registry value
