@@ -83,7 +83,7 @@ namespace IXVEVO.SmartHealth.Consent
         /// <summary>
         /// Private object for locking
         /// </summary>
-        private static readonly object obj = new object();
+        private static readonly object instanceLock = new object();
         /// <summary>
         /// Static, so it is shared by every instance; a change seen by one instance suppresses the
         /// event on the others.
@@ -167,7 +167,7 @@ namespace IXVEVO.SmartHealth.Consent
             // in practice.
             if (_ConsentInstance == null)
             {
-                lock (obj)
+                lock (instanceLock)
                 {
                     cm = _ConsentInstance.Value;
                 }
