@@ -143,8 +143,8 @@ namespace IXVEVO.SmartHealth
 
         private async Task BeforeOperations(bool skipDelayedStart = false)
         {
-            bool performOp = !skipDelayedStart;
-            if(performOp)
+            bool performOp = true;
+            if(!skipDelayedStart)
             {
                 performOp = await WatcherDelayedStart();
             }

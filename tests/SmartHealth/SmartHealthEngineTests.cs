@@ -74,6 +74,23 @@ namespace zalleria.Tests.SmartHealth
                 Assert.Contains("Moving forward with normal operation after pause of 65 minutes.", log.Text);
                 Assert.DoesNotContain("Monitoring consent record", log.Text);
             }
+
+            // With IgnoreDelayedStart there is no quiet period: once setup is done, the engine goes on
+            // to monitor consent.
+            Registry.SetValue(TestMachine.SetupStateKey, "ImageState", "IMAGE_STATE_SPECIALIZE_RESEAL_TO_OOBE");
+            Registry.SetValue(TestMachine.SmartHealthKey, "IgnoreDelayedStart", "true");
+            using (var log = new LogCapture())
+            {
+                var engine = new SmartHealthEngine();
+                typeof(SmartHealthEngine).GetField("OOBECheckIntervalInMin", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(engine, 0);
+                System.Threading.Tasks.Task.Run(() => engine.Start());
+
+                Assert.True(log.WaitFor("Imaging or OOBE still in progress"));
+                Registry.SetValue(TestMachine.SetupStateKey, "ImageState", "IMAGE_STATE_COMPLETE");
+                Assert.True(log.WaitFor("Monitoring consent record since TPCore is not present on device"), log.Text);
+                Assert.Contains("Quiet period after OOBE done", log.Text);
+                typeof(SmartHealthEngine).GetMethod("StopConsentMonitoring", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(engine, null);
+            }
         }
 
         [Fact]
