@@ -59,11 +59,17 @@ namespace zalleria.Tests.SmartHealth
             Registry.SetValue(TestMachine.SetupStateKey, "ImageState", "IMAGE_STATE_SPECIALIZE_RESEAL_TO_OOBE");
             Registry.SetValue(TestMachine.ConsentKey, "AllowSupport", "Accepted");
             string OperationStatus() => (string)Registry.GetValue(Constants.SHPoliciesRegistryPath, OperationUtils.OperationStatusValueName, null);
-            using (var log = new LogCapture())
+            SmartHealthEngine StartCheckingSetupAtOnce()
             {
                 var engine = new SmartHealthEngine();
                 typeof(SmartHealthEngine).GetField("OOBECheckIntervalInMin", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(engine, 0);
                 System.Threading.Tasks.Task.Run(() => engine.Start());
+                return engine;
+            }
+
+            using (var log = new LogCapture())
+            {
+                StartCheckingSetupAtOnce();
 
                 Assert.True(SpinWait.SpinUntil(() => OperationStatus() == "IMAGING_OR_OOBE_IN_PROGRESS", 5000));
                 Assert.Contains("Imaging or OOBE still in progress", log.Text);
@@ -81,9 +87,7 @@ namespace zalleria.Tests.SmartHealth
             Registry.SetValue(TestMachine.SmartHealthKey, "IgnoreDelayedStart", "true");
             using (var log = new LogCapture())
             {
-                var engine = new SmartHealthEngine();
-                typeof(SmartHealthEngine).GetField("OOBECheckIntervalInMin", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(engine, 0);
-                System.Threading.Tasks.Task.Run(() => engine.Start());
+                var engine = StartCheckingSetupAtOnce();
 
                 Assert.True(log.WaitFor("Imaging or OOBE still in progress"));
                 Registry.SetValue(TestMachine.SetupStateKey, "ImageState", "IMAGE_STATE_COMPLETE");
